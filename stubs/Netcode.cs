@@ -21,7 +21,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         readonly List<ulong> clients = new List<ulong>();
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;
@@ -32,7 +31,7 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsClient = true;
+            IsServer = true;
             LocalClientId = ServerClientId;
             clients.Clear();
             clients.Add(ServerClientId);
@@ -46,7 +45,6 @@ namespace Unity.Netcode
         public bool StartClient(ulong localClientId)
         {
             IsServer = false;
-            IsClient = true;
             LocalClientId = localClientId;
             return true;
         }
@@ -70,8 +68,6 @@ namespace Unity.Netcode
             OwnerClientId = NetworkManager.ServerClientId;
             spawner.SpawnedObjects[NetworkObjectId] = this;
         }
-
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
     }
 
     public class NetworkBehaviour : MonoBehaviour
