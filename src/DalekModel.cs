@@ -58,9 +58,9 @@ namespace Daleks
         /// narrowing or widening to r1 at y1, closed by a flat roof.</summary>
         static Mesh Frustum(int sides, float r0, float r1, float y0, float y1)
         {
-            Vector3 P(float w, float x, float y)
+            Vector3 P(float angle, float radius, float y)
             {
-                return new Vector3(Mathf.Sin(w) * x, y, Mathf.Cos(w) * x);
+                return new Vector3(Mathf.Sin(angle) * radius, y, Mathf.Cos(angle) * radius);
             }
             var v = new List<Vector3>();
             var t = new List<int>();
