@@ -390,10 +390,9 @@ namespace Daleks
             if (Plugin.DebugLogs.Value) Plugin.Log.LogInfo($"[Dalek] {local.playerUsername} est touché");
 
             HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
-            const CauseOfDeath kill = CauseOfDeath.Blast;
             int dmg = AutoTestDriver.Active ? 20 : Plugin.Damage.Value;
             // The knockback pushes along the beam and upward.
-            local.DamagePlayer(dmg, true, true, kill, 0, false, dir * 15f + Vector3.up * 4f);
+            local.DamagePlayer(dmg, true, true, CauseOfDeath.Blast, 0, false, dir * 15f + Vector3.up * 4f);
         }
 
         // ======================================================================== anim
