@@ -101,7 +101,7 @@ namespace Daleks
         static readonly FieldInfo CameraUp = typeof(PlayerControllerB)
             .GetField("cameraUp", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 
-        /// <summary>Tourne le corps et la caméra du joueur vers point.</summary>
+        /// <summary>Tourne le corps et la caméra du joueur vers aimAt.</summary>
         private void LateUpdate()
         {
             // A dead player is neither healed nor aimed.
@@ -144,7 +144,7 @@ namespace Daleks
                 .ToList();
 
             Vector3? best = null;
-            float bestscore = float.MaxValue;
+            float bestScore = float.MaxValue;
 
             foreach (Vector3 node in nodes)
             {
@@ -157,7 +157,7 @@ namespace Daleks
                 if (needHidden && !blocked) continue;
                 // Prefers the node closest to the middle of the range: 3.5–7 m favours 5.25 m.
                 float score = Mathf.Abs(d - (minD + maxD) * 0.5f);
-                if (score < bestscore) { bestscore = score; best = node; }
+                if (score < bestScore) { bestScore = score; best = node; }
             }
 
             if (best == null)
